@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 
-using Torritix.TechHub.Commodity.ClientRequestHandler.Interfaces;
 using Torritix.TechHub.Commodity.CommodityManager.Interfaces;
 using Torritix.TechHub.Common.Attributes;
 using Torritix.TechHub.Common.PluginInterfaces.Commodity;
@@ -17,7 +16,6 @@ using Torritix.TechHub.Sdk.Common.Utilities.Extensions;
 using Torritix.TechHub.Sdk.Common.Utilities.Helpers;
 
 using Torritix.Client.Framework.Common;
-using Torritix.Client.Framework.Common.Annotations;
 using Torritix.Client.Framework.Interfaces;
 
 namespace Torritix.TechHub.Commodity;
@@ -45,7 +43,7 @@ public class ClientRequestHandler : BaseClientRequestHandler<IDataManager>, IAge
     private readonly InitializationNotificationSupport _notificationSupport;
     private readonly PluginDependencyHelper _pluginHelper;
 
-    public ClientRequestHandler(IAgent agent) : base(LogId)
+    public ClientRequestHandler(IAgent agent) : base(agent, LogId)
     {
         _pluginHelper = new PluginDependencyHelper(this._agent, this._log, [typeof(ICommodityManager)], (args) =>
         {
