@@ -16,6 +16,8 @@ namespace Torritix.Client.Framework.Common
 
 namespace Torritix.TechHub.Sdk.Common
 {
+    using Torritix.TechHub.Sdk.Common.PluginInterfaces;
+
     public enum InitializationState { NotInitialized, Initialized }
 
     public class InitializationStateEventArgs(InitializationState currentState) : EventArgs
@@ -31,6 +33,35 @@ namespace Torritix.TechHub.Sdk.Common
         public string PluginDescription { get; init; }
         public string PluginApiVersion { get; init; }
         public bool PluginEnabled { get; init; }
+    }
+
+    public class Agent : IAgent
+    {
+        private readonly List<object> _plugins = [];
+        private readonly TaskCompletionSource _started = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        public Task Started => _started.Task;
+
+        public void Load(object plugin) => _plugins.Add(plugin);
+
+        public object GetPlugin(Type type) => _plugins.FirstOrDefault(type.IsInstanceOfType);
+
+        public void Start()
+        {
+            foreach (var plugin in _plugins.OfType<IAgentPlugin>().Where(p => p.GetAgentPluginInfo().PluginEnabled))
+            {
+                plugin.OnStartPlugin();
+            }
+            _started.SetResult();
+        }
+
+        public void Stop()
+        {
+            foreach (var plugin in _plugins.OfType<IAgentPlugin>())
+            {
+                plugin.OnStopPlugin();
+            }
+        }
     }
 }
 
@@ -256,5 +287,17 @@ namespace Torritix.TechHub.Commodity.CommodityManager.Interfaces
             Subscriptions[subscription.Value] = default;
             return Task.CompletedTask;
         }
+    }
+}
+
+namespace Torritix.TechHub.Commodity.CommodityManager
+{
+    using Torritix.TechHub.Commodity.CommodityManager.Interfaces;
+    using Torritix.TechHub.Sdk.Common.Identifiers;
+
+    public class CommodityManager : ICommodityManager
+    {
+        public Dictionary<(CommodityInterfaceId Interface, ItemId Item, string Property), object> Properties { get; } = [];
+        public List<(ItemId Item, string EventName, IObserver<EventArgs> Observer)> Subscriptions { get; } = [];
     }
 }
