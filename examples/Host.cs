@@ -1,4 +1,4 @@
-// The start: hosts the plugin as the agent does, sets the property that its arguments name and prints it read back.
+// Runs the plugin as the agent does, sets the property that its arguments name and prints it back.
 #:project ../src/Commodity.ClientRequestHandler/Commodity.ClientRequestHandler.csproj
 using Torritix.TechHub.Commodity;
 using Torritix.TechHub.Commodity.CommodityManager;

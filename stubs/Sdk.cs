@@ -49,18 +49,14 @@ namespace Torritix.TechHub.Sdk.Common
         public void Start()
         {
             foreach (var plugin in _plugins.OfType<IAgentPlugin>().Where(p => p.GetAgentPluginInfo().PluginEnabled))
-            {
                 plugin.OnStartPlugin();
-            }
             _started.SetResult();
         }
 
         public void Stop()
         {
             foreach (var plugin in _plugins.OfType<IAgentPlugin>())
-            {
                 plugin.OnStopPlugin();
-            }
         }
     }
 }
@@ -124,7 +120,6 @@ namespace Torritix.TechHub.Sdk.Common.Utilities.Helpers
 {
     using Torritix.Client.Framework.Interfaces;
     using Torritix.TechHub.Sdk.Common.PluginInterfaces;
-    using Torritix.TechHub.Sdk.Common.Utilities.Extensions;
 
     public record InitializationCondition(string Description, Func<bool> IsMet);
 
@@ -140,11 +135,11 @@ namespace Torritix.TechHub.Sdk.Common.Utilities.Helpers
         {
             if (!_initialized.TrySetResult()) return;
             log.Trace("Initialized.");
-            InitializationStateNotification.SafeInvoke(owner, new(InitializationState.Initialized));
+            InitializationStateNotification?.Invoke(owner, new(InitializationState.Initialized));
         }
 
         public ValueTask<InitializationState> GetCurrentInitializationStateAsync()
-            => ValueTask.FromResult(_initialized.Task.IsCompleted ? InitializationState.Initialized : InitializationState.NotInitialized);
+            => new(_initialized.Task.IsCompleted ? InitializationState.Initialized : InitializationState.NotInitialized);
 
         public Task WaitForStartAsync(CancellationToken ct) => _initialized.Task.WaitAsync(ct);
     }
@@ -181,7 +176,6 @@ namespace Torritix.TechHub.Sdk.Common.Utilities.BaseClasses
     using Torritix.Client.Framework.Common;
     using Torritix.Client.Framework.Interfaces;
     using Torritix.TechHub.Sdk.Common.PluginInterfaces;
-    using Torritix.TechHub.Sdk.Common.Utilities.Extensions;
 
     public abstract class BaseClientRequestHandler<TDataManager>
     {
@@ -197,13 +191,13 @@ namespace Torritix.TechHub.Sdk.Common.Utilities.BaseClasses
             _ = Task.Run(() =>
             {
                 _state = InitializationState.Initialized;
-                InitializationStateNotification.SafeInvoke(this, new(_state));
+                InitializationStateNotification?.Invoke(this, new(_state));
             });
         }
 
         public event EventHandler<InitializationStateEventArgs> InitializationStateNotification;
 
-        public ValueTask<InitializationState> GetCurrentInitializationStateAsync() => ValueTask.FromResult(_state);
+        public ValueTask<InitializationState> GetCurrentInitializationStateAsync() => new(_state);
     }
 }
 
@@ -270,9 +264,7 @@ namespace Torritix.TechHub.Commodity.CommodityManager.Interfaces
         {
             Properties[(@interface, item, property)] = value;
             foreach (var s in Subscriptions.Where(s => s.Item == item && s.EventName == property))
-            {
                 s.Observer.OnNext(EventArgs.Empty);
-            }
             return Task.CompletedTask;
         }
 
